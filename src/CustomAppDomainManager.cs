@@ -139,6 +139,11 @@ namespace ScanAppDomainManager
 
         public string ShowInfo()
         {
+            Object result = mScanbdg.GetType().InvokeMember("ShowInfo", BindingFlags.InvokeMethod, null, mScanbdg, null);
+            if (result != null)
+            {
+                return ((string)result);
+            }
             return "";
         }
 

@@ -18,8 +18,8 @@ namespace ScanAppDomainManager
         void Run(string assemblyFilename, string friendlyName);
 
         /// <summary>
-        /// LoadScanModule must succeed before any member from Init down is called, since those all
-        /// go through the loaded bridge.
+        /// LoadScanModule must succeed before any member from ShowInfo down is called, since those
+        /// all go through the loaded bridge.
         /// </summary>
         void LoadScanModule(string assemblyFilename);
         void ReleaseScanModule();
