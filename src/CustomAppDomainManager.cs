@@ -97,8 +97,9 @@ namespace ScanAppDomainManager
         }
 
         /// <summary>
-        /// Unlike Run, leaves the domain loaded in mAppDom and mScanbdg until ReleaseScanModule. A
-        /// missing file or a load failure only writes a message, leaving mScanbdg as before.
+        /// Unlike Run, leaves the domain loaded in mAppDom and mScanbdg until ReleaseScanModule or
+        /// the next load, which unloads it first. A missing file or a load failure only writes a
+        /// message, leaving mScanbdg as before.
         /// </summary>
         public void LoadScanModule(string assemblyFilename)
         {
@@ -110,6 +111,7 @@ namespace ScanAppDomainManager
             }
             try
             {
+                ReleaseScanModule();
                 mAppDom = AppDomain.CreateDomain("scanmoduleapp");
 
                 mScanbdg = mAppDom.CreateInstanceAndUnwrap("ScanBridge, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null", "ScanBridge.ScanBdg");
